@@ -20,7 +20,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 internal static class Bundle {
-  internal const string ExpectedHash = "fde1ebef04ca7a6beef98d98d954516ce17fd949052a0eeaf2ad0fc0e53cc597";
+  internal const string ExpectedHash = "9acee3a2ddc8166a614e36048c0be13229e5c863f6217f6a99f616028afa45b1";
   internal const string Version = "1.1.10";
   /// <summary>
   /// The folder ends in the Version, a hyphen and the first eight hex characters of ExpectedHash,

@@ -1,0 +1,9 @@
+// Stand-in for the installed pharmo app, built once and packed as pharmo.exe into
+// 001_part/src/payload.zip: it only shows that it ran and with which arguments.
+using System;
+
+internal static class Pharmo {
+  private static void Main(string[] args) {
+    Console.WriteLine("pharmo.exe ran with arguments: [" + string.Join(" ", args) + "]");
+  }
+}
