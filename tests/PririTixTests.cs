@@ -97,8 +97,8 @@ public class PririTixTests {
   }
 
   [Test] public void EachEngineStopsAtTheWordCap() {
-    var lines = Enumerable.Repeat(string.Join(" ", Enumerable.Repeat("ox", 60)), 64).ToArray();
-    var variants = Variants(Run.Program(PririTix, "png", Picture(3200, 3200, 30, lines, ImageFormat.Png)));
+    var lines = Enumerable.Repeat(string.Join(" ", Enumerable.Repeat("ox", 50)), 88).ToArray();
+    var variants = Variants(Run.Program(PririTix, "png", Picture(1600, 3200, 24, lines, ImageFormat.Png)));
     foreach (var variant in variants) {
       Assert.That(Words(variant).Length, Is.EqualTo(3500));
       Assert.That((bool)variant["truncated"], Is.True);

@@ -81,6 +81,9 @@ namespace Windows.Media.Ocr {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
                 StandardOutputEncoding = System.Text.Encoding.UTF8
             };
+            // tesseract's OpenMP threads wait on each other on small machines and run several
+            // times slower than one thread.
+            start.EnvironmentVariables["OMP_THREAD_LIMIT"] = "1";
             using (var process = Process.Start(start)) {
                 var error = process.StandardError.ReadToEndAsync();
                 var output = process.StandardOutput.ReadToEnd();
