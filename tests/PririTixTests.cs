@@ -30,8 +30,8 @@ public class PririTixTests {
   static object[][] Words(Dictionary<string, object> variant) {
     return ((object[])variant["lines"]).SelectMany(line => ((object[])line).Cast<object[]>()).ToArray();
   }
-  static object[] Word(Run run, string text) {
-    return Words(Variants(run).Single(v => (string)v["lang"] == "en")).Single(w => (string)w[0] == text);
+  static object[] Word(Dictionary<string, object>[] variants, string text) {
+    return Words(variants.Single(v => (string)v["lang"] == "en")).Single(w => (string)w[0] == text);
   }
 
   [Test] public void LanguagesListsTheChosenEngines() {
@@ -43,10 +43,10 @@ public class PririTixTests {
   [Test] public void PngGivesWordsWithBoxesInPixelsOfTheScaledBitmap() {
     // 6400 pixels wide is halved to 3200, so the word drawn at x 20 with a 160 pixel font stands
     // near x 10 with about half its height.
-    var run = Run.Program(PririTix, "png", Picture(6400, 400, 160, new[] { "HELLO PHARMO" }, ImageFormat.Png));
-    Assert.That(Variants(run).Select(v => (string)v["lang"]), Is.EqualTo(new[] { "en", "ar" }));
-    Assert.That(Variants(run).Select(v => (bool)v["truncated"]), Is.All.False);
-    var hello = Word(run, "HELLO"); var pharmo = Word(run, "PHARMO");
+    var variants = Variants(Run.Program(PririTix, "png", Picture(6400, 400, 160, new[] { "HELLO PHARMO" }, ImageFormat.Png)));
+    Assert.That(variants.Select(v => (string)v["lang"]), Is.EqualTo(new[] { "en", "ar" }));
+    Assert.That(variants.Select(v => (bool)v["truncated"]), Is.All.False);
+    var hello = Word(variants, "HELLO"); var pharmo = Word(variants, "PHARMO");
     Assert.That((int)hello[1], Is.InRange(5, 30)); Assert.That((int)hello[2], Is.InRange(10, 40)); Assert.That((int)hello[4], Is.InRange(45, 75));
     Assert.That((int)pharmo[1], Is.GreaterThan((int)hello[1] + (int)hello[3]));
   }
@@ -58,7 +58,7 @@ public class PririTixTests {
     var exif = new byte[] { 0xFF, 0xE1, 0, 34, (byte)'E', (byte)'x', (byte)'i', (byte)'f', 0, 0, (byte)'M', (byte)'M', 0, 42, 0, 0, 0, 8,
       0, 1, 0x01, 0x12, 0, 3, 0, 0, 0, 1, 0, 8, 0, 0, 0, 0, 0, 0 };
     var turned = jpeg.Take(2).Concat(exif).Concat(jpeg.Skip(2)).ToArray();
-    var hello = Word(Run.Program(PririTix, "jpeg", turned), "HELLO");
+    var hello = Word(Variants(Run.Program(PririTix, "jpeg", turned)), "HELLO");
     Assert.That((int)hello[3], Is.GreaterThan((int)hello[4]));
     Assert.That((int)hello[1] + (int)hello[3], Is.LessThan(300));
     Assert.That(Run.Program(PririTix, "png", turned).Exit, Is.EqualTo(5), "a JPEG is refused in png mode");
