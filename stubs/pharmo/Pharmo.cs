@@ -1,5 +1,5 @@
 // Stand-in for the installed pharmo app, built once and packed as pharmo.exe into
-// 001_part/src/payload.zip: it only shows that it ran and with which arguments.
+// Installer/src/payload.zip: it only shows that it ran and with which arguments.
 using System;
 
 internal static class Pharmo {
