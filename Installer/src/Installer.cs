@@ -68,7 +68,7 @@ internal static class Bundle {
   /// Compares two streams by the SHA-256 of their full contents, reading each to its end.
   /// </summary>
   private static bool Same(Stream a, Stream b) {
-    using (var sha = SHA256.Create()) { var ha = Convert.ToBase64String(sha.ComputeHash(a)); var hb = Convert.ToBase64String(sha.ComputeHash(b)); return ha == hb; }
+    using (var sha = SHA256.Create()) { return Convert.ToBase64String(sha.ComputeHash(a)) == Convert.ToBase64String(sha.ComputeHash(b)); }
   }
   internal static string Extract(string destination, bool reuse, Action<int> progress) {
     // Trimming the separator lets the drive-root test and SafePath's prefix test behave the same
@@ -124,10 +124,9 @@ internal static class Bundle {
     object shell = Activator.CreateInstance(shellType);
     object link = null;
     var temporary = Path.Combine(Path.GetTempPath(), "pharmo-" + Guid.NewGuid().ToString("N") + ".lnk");
-    Type linkType;
     try {
       link = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[]{temporary});
-      linkType = link.GetType();
+      var linkType = link.GetType();
       linkType.InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[]{target});
       linkType.InvokeMember("Arguments", BindingFlags.SetProperty, null, link, new object[]{arguments});
       linkType.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[]{Path.GetDirectoryName(target)});
@@ -193,7 +192,7 @@ internal sealed class SetupForm : Form {
       // Extract runs off the UI thread with reuse on, so rerunning over an intact install
       // succeeds. Progress values are posted back with BeginInvoke because the progress bar
       // belongs to the UI thread.
-      string root = await Task.Run(new Func<string>(delegate { return Bundle.Extract(Bundle.DefaultTarget, true, delegate(int n) { BeginInvoke(new Action(delegate { progress.Value = n; })); }); }));
+      string root = await Task.Run(delegate { return Bundle.Extract(Bundle.DefaultTarget, true, delegate(int n) { BeginInvoke(new Action(delegate { progress.Value = n; })); }); });
       installed = root;
       // Shortcut failures are caught separately, so the extracted program still counts as
       // installed.
