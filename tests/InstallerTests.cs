@@ -14,6 +14,7 @@ using NUnit.Framework;
 public class InstallerTests {
   string temp, folder, path;
   string Installer { get { return Run.Built("Installer.exe"); } }
+  static string Payload { get { return Path.Combine(TestContext.CurrentContext.TestDirectory, "../../../../Installer/src/payload.zip"); } }
 
   // Each test installs under its own data folder and works in its own current folder, where Mono
   // puts the start-menu folder it is given as an empty path.
@@ -84,7 +85,7 @@ public class InstallerTests {
   [Test] public void ExtractWritesEveryPackedFileIntoANewFolderOnly() {
     var target = Path.Combine(temp, "new");
     Assert.That(Run.Program(Installer, "--extract \"" + target + "\"").Exit, Is.EqualTo(0));
-    using (var zip = ZipFile.OpenRead(Path.Combine(TestContext.CurrentContext.TestDirectory, "../../../../Installer/src/payload.zip"))) {
+    using (var zip = ZipFile.OpenRead(Payload)) {
       foreach (var entry in zip.Entries) using (var packed = new BinaryReader(entry.Open())) Assert.That(File.ReadAllBytes(Path.Combine(target, entry.FullName)), Is.EqualTo(packed.ReadBytes((int)entry.Length)));
     }
     File.WriteAllText(Path.Combine(temp, "file"), "");
@@ -103,7 +104,7 @@ public class InstallerTests {
 
   [Test] public void ATamperedPayloadIsRefusedBeforeAnythingIsWritten() {
     var program = File.ReadAllBytes(Installer);
-    var payload = File.ReadAllBytes(Path.Combine(TestContext.CurrentContext.TestDirectory, "../../../../Installer/src/payload.zip"));
+    var payload = File.ReadAllBytes(Payload);
     int at = Enumerable.Range(0, program.Length - payload.Length).First(i => program.Skip(i).Take(64).SequenceEqual(payload.Take(64)));
     program[at + payload.Length - 30] ^= 1;
     var tampered = Path.Combine(temp, "Installer.exe"); File.WriteAllBytes(tampered, program);
